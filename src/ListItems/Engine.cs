@@ -1,0 +1,11 @@
+namespace ALBELOR
+{
+    /// <summary>
+    /// See ListItem.
+    /// </summary>
+    internal class Engine : ListItem
+    {
+        public Engine(string path) : base(path)
+        {   }
+    }
+}
