@@ -320,7 +320,7 @@ namespace ALBELOR
         /// <param name="fromInit"></param>
         /// <param name="index"></param>
         /// <returns></returns>
-        public static Engine AddEngine(string path, bool fromInit, int index = -1)
+        public static Engine AddEngine(string path, bool fromInit = false, int index = -1)
         {
             if (Engines.Exists(x => x.Location.FullName == path))
                 return null;
@@ -394,7 +394,7 @@ namespace ALBELOR
             OnEngineUpdate?.Invoke(null, new ItemUpdateEventArgs { NewList = AllEngines });
         }
 
-        public static Iwad AddIwad(string[] paths, bool fromInit, int index = -1)
+        public static Iwad AddIwad(string[] paths, bool fromInit = false, int index = -1)
         {
             Iwad firstNew = null;
             foreach (string path in paths)
@@ -911,6 +911,7 @@ namespace ALBELOR
         [Flags]
         public enum LogFlags
         {
+            NoFlags = 0,
             NoTimestamp = 1 << 0,
             NoSpam = 1 << 1
         }

@@ -55,7 +55,7 @@ namespace ALBELOR
     /// <summary>
     /// Contains information about playing sounds.
     /// </summary>
-    internal class AclSoundPlayer
+    internal class AlbelorSoundPlayer
     {
         public readonly MediaElement Player = new MediaElement();
         public readonly Stopwatch SoundLimiter = new Stopwatch();
@@ -64,7 +64,7 @@ namespace ALBELOR
         /// Construct the sound player and attach some events to
         /// its callbacks/delegates.
         /// </summary>
-        public AclSoundPlayer()
+        public AlbelorSoundPlayer()
         {
             SoundLimiter.Start();
             Player.LoadedBehavior = MediaState.Manual;

@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace ALBELOR
 {
+    internal delegate void ItemUpdateEvent(object sender, ItemUpdateEventArgs e);
+    internal delegate void ModUpdateEvent(object sender, ModUpdateEventArgs e);
+
     /// <summary>
     /// Contains information about why a ListViewItemUpdate was called for
     /// the mod ListView, i.e. it contains data for such a method.

@@ -367,7 +367,7 @@ namespace ALBELOR
 			else if (sender == GitSyncButton)
 			{
 				var result = MessageBoxResult.Yes;
-				if (!Options.SkipPullDialog)
+				if (!Core.Options.SkipPullDialog)
 				{
 					result = MessageBox.Show("Do you want to PULL any updates? Pressing No will only FETCH changes." + Environment.NewLine + Environment.NewLine +
 					"NOTE: When updating multiple private repositories for the first time, you may get a login window spam. Log in using one of the windows and close the rest. It should work from then onward.",
