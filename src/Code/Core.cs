@@ -164,7 +164,7 @@ namespace ALBELOR
 
         public static Engine SelectedEngine { get; set; }
         public static ListItem SelectedIwad { get; set; }
-        private static string _ExtraParams;
+        private static string _ExtraParams = string.Empty;
         public static string ExtraParams
         {
             get => _ExtraParams;
@@ -1299,7 +1299,7 @@ namespace ALBELOR
 
         public static void SaveTimes()
         {
-            if (PlayTimes.Count == 0)
+            if (PlayTimes.Count == 0 && !File.Exists("Tracker.xml"))
                 return;
 
             // Make the file lol!
