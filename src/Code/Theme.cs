@@ -145,11 +145,19 @@ namespace ALBELOR
             XmlElement root = doc.CreateElement(nameof(Theme));
             XmlElement colors = doc.CreateElement(nameof(Colors));
             foreach (var pair in DefaultColors)
-                colors.AppendChild(doc.CreateElement(pair.Key)).InnerText = pair.Value;
+            {
+                XmlElement color = doc.CreateElement(pair.Key);
+                color.InnerText = pair.Value;
+                colors.AppendChild(color);
+            }
             XmlElement sounds = doc.CreateElement("Sounds");
             sounds.AppendChild(doc.CreateComment("File names relative to this folder, e.g. <ClickButton Volume=\"0.5\">click.wav</ClickButton>"));
             foreach (UiSound type in Enum.GetValues<UiSound>())
-                ((XmlElement)sounds.AppendChild(doc.CreateElement(type.ToString()))).SetAttribute(nameof(Sound.Volume), "1");
+            {
+                XmlElement sound = doc.CreateElement(type.ToString());
+                sound.SetAttribute(nameof(Sound.Volume), "1");
+                sounds.AppendChild(sound);
+            }
             root.AppendChild(colors);
             root.AppendChild(sounds);
             doc.AppendChild(root);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ALBELOR.Tests
@@ -7,7 +8,7 @@ namespace ALBELOR.Tests
     public class ModTests : CoreTest
     {
         [Fact]
-        public void SyncFetchesThenPullsGitMods()
+        public async Task SyncFetchesThenPullsGitMods()
         {
             Git("", "init -q --bare origin.git");
             Git("", "clone -q origin.git upstream");
@@ -36,7 +37,7 @@ namespace ALBELOR.Tests
             Assert.False(mod.HasUpdates);
             Assert.True(File.Exists(Path.Combine(Dir, "mod", "map02.wad")));
 
-            mod.CheckForUpdates(Core.CheckUpdateFlags.Pull | Core.CheckUpdateFlags.LogIfNoUpdates).Wait();
+            await mod.CheckForUpdates(Core.CheckUpdateFlags.Pull | Core.CheckUpdateFlags.LogIfNoUpdates);
             Assert.Contains("mod has no updates.", Core.ConsoleText);
         }
 
