@@ -35,7 +35,7 @@ namespace ALBELOR
         public class Sound
         {
             public string Path { get; set; }
-            public double Volume { get; set; } = 1d;
+            public double Volume { get; set; }
         }
 
         /// <summary>
