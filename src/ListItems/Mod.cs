@@ -186,7 +186,7 @@ namespace ALBELOR
 
             // Start a new process to avoid killing ACL when the browser closes
             if (streamResult.ToString().Contains("https", StringComparison.OrdinalIgnoreCase))
-                Process.Start(new ProcessStartInfo() { UseShellExecute = true, FileName = streamResult.ToString() });
+                Process.Start(new ProcessStartInfo() { UseShellExecute = true, FileName = streamResult.ToString().Trim() });
             else
                 Core.Log("Repository does not have a remote location, does not use HTTPS cloning, or some other silent error occurred.");
         }

@@ -88,7 +88,7 @@ namespace ALBELOR.Tests
         {
             string path = Path.Combine(Dir, "record.txt");
             List<string> runs = File.Exists(path)
-                ? File.ReadAllText(path).Split("--\n", StringSplitOptions.RemoveEmptyEntries).Select(x => x.TrimEnd('\n').Replace('\n', '|')).ToList()
+                ? File.ReadAllText(path).Split("--\n", StringSplitOptions.RemoveEmptyEntries).Select(x => x[..^1].Replace('\n', '|')).ToList()
                 : new List<string>();
             return runs.Count >= count ? runs : null;
         });
