@@ -38,7 +38,7 @@ namespace ALBELOR
             if (args.Length == 0)
             {
                 StringBuilder sb = new StringBuilder();
-                sb.AppendLine("Available commands:" + System.Environment.NewLine);
+                sb.AppendLine("Available commands:" + Environment.NewLine);
                 foreach (Command cmd in Core.AllCommands)
                 {
                     sb.AppendLine(cmd.Name + " " + cmd.Args);
@@ -51,7 +51,7 @@ namespace ALBELOR
                 return;
             }
 
-            Command desired = System.Linq.Enumerable.FirstOrDefault(Core.AllCommands, x => x.Name.Equals(args[0]));
+            Command desired = Core.AllCommands.FirstOrDefault(x => x.Name.Equals(args[0]));
 
             if (desired == null)
             {
