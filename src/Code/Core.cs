@@ -1164,7 +1164,7 @@ namespace ALBELOR
             XmlElement bigRoot = doc.CreateElement("ALBELORConfig");
 
             // Inner method that abstracts adding new nodes.
-            static void AI(string name, string text, string comment, ref XmlDocument doc, ref XmlElement bigRoot)
+            static void AddElement(string name, string text, string comment, ref XmlDocument doc, ref XmlElement bigRoot)
             {
                 XmlElement element = doc.CreateElement(name);
                 element.InnerText = text;
@@ -1177,17 +1177,17 @@ namespace ALBELOR
             // Important options are saved here.
             if (reset)
                 Options.SetDefaults();
-            AI(nameof(WindowResolution), $"{WindowResolution[0].ToString(System.Globalization.CultureInfo.InvariantCulture)}x{WindowResolution[1].ToString(System.Globalization.CultureInfo.InvariantCulture)}", null, ref doc, ref bigRoot);
-            AI(nameof(Options.SladeLocation), Options.SladeLocation, null, ref doc, ref bigRoot);
-            AI(nameof(Options.GitLocation), Options.GitLocation, null, ref doc, ref bigRoot);
-            AI(nameof(Options.EnableUiSounds), Options.EnableUiSounds.ToString(), null, ref doc, ref bigRoot);
-            AI(nameof(Options.SkipPullDialog), Options.SkipPullDialog.ToString(), "If set to true, will assume you want to always pull and never fetch.", ref doc, ref bigRoot);
-            AI(nameof(Options.InvertGameLaunchBehavior), Options.InvertGameLaunchBehavior.ToString(), "If set to true, holding Ctrl will keep the launcher open instead of closing it, but not holding it will close it.", ref doc, ref bigRoot);
-            AI(nameof(Options.CheckForLauncherUpdates), Options.CheckForLauncherUpdates.ToString(), null, ref doc, ref bigRoot);
-            AI(nameof(Options.AutoselectNewIwads), Options.AutoselectNewIwads.ToString(), null, ref doc, ref bigRoot);
-            AI(nameof(Options.AutoselectNewEngines), Options.AutoselectNewEngines.ToString(), null, ref doc, ref bigRoot);
-            AI(nameof(Options.PlayTimeTrackingThreshold), Options.PlayTimeTrackingThreshold.ToString(), "Sessions lasting less than the specified duration in minutes will not be logged. This is here for modders who launch GZDoom many times to test stuff. The purpose is to avoid logging more play time than what is actually spent playing. If the duration does go over the threshold, it will be logged in full.", ref doc, ref bigRoot);
-            AI("LastTheme", SelectedTheme != null ? SelectedTheme.ToString() : "Default", null, ref doc, ref bigRoot);
+            AddElement(nameof(WindowResolution), $"{WindowResolution[0].ToString(System.Globalization.CultureInfo.InvariantCulture)}x{WindowResolution[1].ToString(System.Globalization.CultureInfo.InvariantCulture)}", null, ref doc, ref bigRoot);
+            AddElement(nameof(Options.SladeLocation), Options.SladeLocation, null, ref doc, ref bigRoot);
+            AddElement(nameof(Options.GitLocation), Options.GitLocation, null, ref doc, ref bigRoot);
+            AddElement(nameof(Options.EnableUiSounds), Options.EnableUiSounds.ToString(), null, ref doc, ref bigRoot);
+            AddElement(nameof(Options.SkipPullDialog), Options.SkipPullDialog.ToString(), "If set to true, will assume you want to always pull and never fetch.", ref doc, ref bigRoot);
+            AddElement(nameof(Options.InvertGameLaunchBehavior), Options.InvertGameLaunchBehavior.ToString(), "If set to true, holding Ctrl will keep the launcher open instead of closing it, but not holding it will close it.", ref doc, ref bigRoot);
+            AddElement(nameof(Options.CheckForLauncherUpdates), Options.CheckForLauncherUpdates.ToString(), null, ref doc, ref bigRoot);
+            AddElement(nameof(Options.AutoselectNewIwads), Options.AutoselectNewIwads.ToString(), null, ref doc, ref bigRoot);
+            AddElement(nameof(Options.AutoselectNewEngines), Options.AutoselectNewEngines.ToString(), null, ref doc, ref bigRoot);
+            AddElement(nameof(Options.PlayTimeTrackingThreshold), Options.PlayTimeTrackingThreshold.ToString(), "Sessions lasting less than the specified duration in minutes will not be logged. This is here for modders who launch GZDoom many times to test stuff. The purpose is to avoid logging more play time than what is actually spent playing. If the duration does go over the threshold, it will be logged in full.", ref doc, ref bigRoot);
+            AddElement("LastTheme", SelectedTheme != null ? SelectedTheme.ToString() : "Default", null, ref doc, ref bigRoot);
 
             // Engines.
             if (Engines.Count > 0)
