@@ -166,8 +166,7 @@ namespace ALBELOR
 				}
 				else
 				{
-					string resName = brush;
-					Core.Log($"Error loading color for element \"{resName[4..^0]}\" in theme \"{newTheme}\": element not found.", LogLevel.Critical);
+					Core.Log($"Error loading color for element \"{brush[Theme.ColorPrefix.Length..]}\" in theme \"{newTheme}\": element not found.", LogLevel.Critical);
 				}
 			}
 
