@@ -482,7 +482,7 @@ namespace ALBELOR
 
         public static void AddSeparator(int index = -1)
         {
-            var item = new Mod("---", false);
+            var item = new Mod(Mod.SeparatorSign, false);
             if (index > -1)
                 Mods.Insert(index, item);
             else
@@ -1235,7 +1235,7 @@ namespace ALBELOR
                         element.SetAttribute("Disabled", true.ToString());
                     if (!string.IsNullOrEmpty(mod.CustomName))
                         element.SetAttribute("CustomName", mod.CustomName);
-                    element.InnerText = mod.IsSeparator ? "---" : mod.Location.FullName;
+                    element.InnerText = mod.IsSeparator ? Mod.SeparatorSign : mod.Location.FullName;
                     parent.AppendChild(element);
                 }
                 bigRoot.AppendChild(parent);
@@ -1255,7 +1255,7 @@ namespace ALBELOR
                         element.SetAttribute("Disabled", true.ToString());
                     if (!string.IsNullOrEmpty(mod.CustomName))
                         element.SetAttribute("CustomName", mod.CustomName);
-                    element.InnerText = mod.IsSeparator ? "---" : mod.Location.FullName;
+                    element.InnerText = mod.IsSeparator ? Mod.SeparatorSign : mod.Location.FullName;
                     parent.AppendChild(element);
                 }
                 bigRoot.AppendChild(parent);
