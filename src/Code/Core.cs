@@ -201,7 +201,7 @@ namespace ALBELOR
                 {
                     if (string.IsNullOrEmpty(mod.Location.Extension) || mod.Disabled)
                         continue;
-                    string dehPath = mod.Location.FullName.Replace(mod.Location.Extension, ".deh", StringComparison.OrdinalIgnoreCase);
+                    string dehPath = Path.ChangeExtension(mod.Location.FullName, ".deh");
                     if (File.Exists(dehPath))
                     {
                         if (!foundDeh)
@@ -1144,7 +1144,7 @@ namespace ALBELOR
             {
                 config.Load("Tracker.xml");
             }
-            catch { return; }
+            catch { CheckMissingFiles(); return; }
             // Mod tracker.
             nodes = config.GetElementsByTagName(nameof(PlayTimes));
             if (nodes.Count > 0)
@@ -1386,14 +1386,20 @@ namespace ALBELOR
 
         public static void ClearConsole()
         {
-            ConsoleLines.Clear();
-            OnPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(nameof(ConsoleText)));
+            lock (LogLock)
+            {
+                ConsoleLines.Clear();
+                OnPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(nameof(ConsoleText)));
+            }
         }
 
         public static void SaveLogFile()
         {
-            string output = $"[{NameAndVersion}]{Environment.NewLine}{Environment.NewLine}{ConsoleText}";
-            File.WriteAllText("ConsoleLog.txt", output);
+            lock (LogLock)
+            {
+                string output = $"[{NameAndVersion}]{Environment.NewLine}{Environment.NewLine}{ConsoleText}";
+                File.WriteAllText("ConsoleLog.txt", output);
+            }
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace ALBELOR
                         : info.FileDescription)
                     : CustomName;
             }
-            return CleanName;
+            return string.IsNullOrEmpty(CustomName) ? CleanName : CustomName;
         }
 
         public ListItem ShallowCopy() => (ListItem)MemberwiseClone();

@@ -166,7 +166,7 @@ namespace ALBELOR
             else if(args[0].Equals("all", StringComparison.OrdinalIgnoreCase))
             {
                 var list = Core.AllTimes.ToList();
-                list.Sort((x, y) => { return x.Value.TotalSeconds >= y.Value.TotalSeconds ? -1 : 1; });
+                list.Sort((x, y) => { return y.Value.TotalSeconds.CompareTo(x.Value.TotalSeconds); });
 
                 Core.Log("", Core.LogLevel.Normal, Core.LogFlags.NoTimestamp);
                 foreach(var pair in list)

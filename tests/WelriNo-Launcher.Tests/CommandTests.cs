@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -42,6 +43,12 @@ namespace ALBELOR.Tests
             Core.HandleCommand("playtime purge 10");
             Assert.Contains("Purged 1 item.", Core.ConsoleText);
             Assert.DoesNotContain("doom2", File.ReadAllText("Tracker.xml"));
+
+            for (int i = 0; i < 17; i++) // equal times
+                ((IDictionary<string, TimeSpan>)Core.AllTimes)[$"map{i}.wad"] = TimeSpan.FromMinutes(20);
+            Core.ClearConsole();
+            Core.HandleCommand("playtime all");
+            Assert.Equal(19, Core.ConsoleText.Split(Environment.NewLine).Count(x => x.Contains(" hour")));
         }
 
         [Fact]

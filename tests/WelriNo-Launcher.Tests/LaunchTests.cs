@@ -13,10 +13,11 @@ namespace ALBELOR.Tests
             Core.Init();
             string engine = MakeHost("engine/gzdoom.exe"), iwad = MakeFile("doom2.wad");
             string a = MakeFile("mods/a.wad"), deh = MakeFile("mods/a.deh"), off = MakeFile("mods/off.wad"), b = MakeFile("mods/b.pk3");
+            string s = MakeFile("mods/sigil.wad-v1.21/sigil.wad"), sdeh = MakeFile("mods/sigil.wad-v1.21/sigil.deh");
             string gone = Path.Combine(Dir, "mods", "gone.wad");
             Core.AddEngine(engine);
             Core.AddIwad(new[] { iwad });
-            Core.AddMod(new[] { a, off, b, gone });
+            Core.AddMod(new[] { a, off, b, s, gone });
             Core.AddSeparator(1);
             Core.ToggleMod(new[] { Core.AllMods[2] });
             Core.HandleCommand("alias add x '-skill 3'");
@@ -24,7 +25,7 @@ namespace ALBELOR.Tests
 
             Assert.True(Core.LaunchGame());
 
-            Assert.Equal($"gzdoom.exe|{Dir}/engine|-iwad|{iwad}|-file|{a}|{b}|{gone}|-deh|{deh}|-skill|3|+map|MAP01", WaitForHosts(1).Single());
+            Assert.Equal($"gzdoom.exe|{Dir}/engine|-iwad|{iwad}|-file|{a}|{b}|{s}|{gone}|-deh|{deh}|{sdeh}|-skill|3|+map|MAP01", WaitForHosts(1).Single());
             Assert.Contains("Cannot find gone.wad.", Core.ConsoleText);
             string tracker = WaitForTracker();
             foreach (string name in new[] { "gzdoom", "doom2", "a.wad", "b.pk3" })

@@ -127,6 +127,13 @@ namespace ALBELOR.Tests
             Core.RemoveIwad(Core.AllIwads[0]);
             Core.RemoveMod(new[] { Core.AllMods[0] });
             Assert.False(Core.CheckMissingFiles());
+
+            Reset();
+            string pack = Path.GetDirectoryName(MakeFile("pack/a.wad"));
+            MakeFile("Config.xml", $"<ALBELORConfig><LoadOrder><Mod CustomName=\"Pack\">{pack}</Mod><Mod>{Path.Combine(Dir, "lost.wad")}</Mod></LoadOrder></ALBELORConfig>");
+            Core.Init(); // with no Tracker.xml
+            Assert.Contains("Cannot find lost.wad.", Core.ConsoleText);
+            Assert.Equal("Pack", Core.AllMods[0].ToString());
         }
 
         [Fact]

@@ -676,7 +676,7 @@ namespace ALBELOR
 
 				foreach (string file in list)
 				{
-					if (file.Contains(".zdl", StringComparison.OrdinalIgnoreCase))
+					if (file.EndsWith(".zdl", StringComparison.OrdinalIgnoreCase))
 					{
 						zdlFile = file;
 					}
@@ -716,8 +716,8 @@ namespace ALBELOR
 					if (renameWindow.ShowDialog() == true)
 					{
 						RenameSeparator(selItem, renameWindow.NewName);
-						return;
 					}
+					return;
 				}
 
 				if (ModList.SelectedItems.Contains(lbi.Content))
